@@ -207,7 +207,7 @@ namespace XPComponent.DDSDK1Manager
                             string error = string.Format("Expected either '{0}' or '{1}' message", "DtmImportMessage", "DtmExportMessage");
                             message.AsyncStatus.Result = null;
                             message.AsyncStatus.ErrorInformation = error;
-                            message.AsyncStatus.Status = enumSDKAsyncStatus.SDK_ASYNC_STATUS_ABORTED;
+                            message.AsyncStatus.Status = enumSDKAsyncStatus.SDKASYNC_ERROR;
                             break;
                         }
                 }
@@ -252,7 +252,7 @@ namespace XPComponent.DDSDK1Manager
                         ((IDriverManagement)DeviceDriver).ReadPersistency(importPersistency);
 
                         asyncStatus.ErrorInformation = importReportString;
-                        asyncStatus.Status = enumSDKAsyncStatus.SDK_ASYNC_STATUS_FINISHED;
+                        asyncStatus.Status = enumSDKAsyncStatus.SDKASYNC_COMPLETE;
                     }
                     catch (ArgumentException ex)
                     {
@@ -262,19 +262,19 @@ namespace XPComponent.DDSDK1Manager
                         string ddErrorString = ImportReportSerializer.Serialize(ddError, out er);
 
                         asyncStatus.ErrorInformation = ddErrorString;
-                        asyncStatus.Status = enumSDKAsyncStatus.SDK_ASYNC_STATUS_ABORTED;
+                        asyncStatus.Status = enumSDKAsyncStatus.SDKASYNC_ERROR;
                     }
                 }
                 else
                 {
                     asyncStatus.ErrorInformation = importReportString;
-                    asyncStatus.Status = enumSDKAsyncStatus.SDK_ASYNC_STATUS_ABORTED;
+                    asyncStatus.Status = enumSDKAsyncStatus.SDKASYNC_ERROR;
                 }
             }
             catch (Exception ee)
             {
                 message.AsyncStatus.ErrorInformation = ee.ToString();
-                message.AsyncStatus.Status = enumSDKAsyncStatus.SDK_ASYNC_STATUS_ABORTED;
+                message.AsyncStatus.Status = enumSDKAsyncStatus.SDKASYNC_ERROR;
             }
         }
 
@@ -310,20 +310,20 @@ namespace XPComponent.DDSDK1Manager
                 {
                     asyncStatus.Result = resultString;
                     asyncStatus.ErrorInformation = null;
-                    asyncStatus.Status = enumSDKAsyncStatus.SDK_ASYNC_STATUS_FINISHED;
+                    asyncStatus.Status = enumSDKAsyncStatus.SDKASYNC_COMPLETE;
                 }
                 else   // show export errors. Serialization error occured 
                 {
                     asyncStatus.Result = null;
                     asyncStatus.ErrorInformation = error;
-                    asyncStatus.Status = enumSDKAsyncStatus.SDK_ASYNC_STATUS_ABORTED;
+                    asyncStatus.Status = enumSDKAsyncStatus.SDKASYNC_ERROR;
                 }
             }
             catch (Exception exception)
             {
                 asyncStatus.Result = null;
                 asyncStatus.ErrorInformation = exception.ToString();
-                asyncStatus.Status = enumSDKAsyncStatus.SDK_ASYNC_STATUS_ABORTED;
+                asyncStatus.Status = enumSDKAsyncStatus.SDKASYNC_ERROR;
             }
         }
     }

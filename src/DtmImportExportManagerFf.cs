@@ -8,7 +8,6 @@ using SDKTYPELIBLib.Extension.ImportExport.ImportExportDataProcessing;
 using SDKTYPELIBLib.Extension.ImportExport.ImportReportProcessing;
 using DeviceDriverAccess;
 
-using CWTracer;
 using CwGenericBase = CWGenericBase;
 
 namespace XPComponent.DDSDK1Manager

@@ -7,7 +7,6 @@ using SDKTYPELIBLib;
 using SDKTYPELIBLib.Extension.ImportExport.ImportExportDataProcessing;
 using SDKTYPELIBLib.Extension.ImportExport.ImportReportProcessing;
 using DeviceDriverAccess;
-using CWTracer;
 
 using CwGenericBase = CWGenericBase;
 

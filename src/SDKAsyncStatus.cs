@@ -112,10 +112,12 @@ namespace XPComponent.DDSDK1Manager
 
 
 		/// <summary>
-		/// The requested status is not stored anywhere.
+		/// Sets the wrapped async. status, when there is one.
 		/// </summary>
 		public void SetAsyncStatus(enumSDKAsyncStatus enNewAsyncStatus)
 		{
+			if (_AsyncStatus != null)
+				_AsyncStatus.Status = enNewAsyncStatus;
 		}
 
 		protected override void OnStatusChange(enumStatus newStatus)
@@ -134,7 +136,7 @@ namespace XPComponent.DDSDK1Manager
 					break;
 
 				// Finish is not copied to the async status here; the context counts as finished
-				// only once the async status object itself is set to enASY_Finish, as
+				// only once the async status object itself is set to SDKASYNC_COMPLETE, as
 				// GetCurrentState checks.
 				case (int)enumStatus.enFinish:
 					//keep waiting before we update the status 
@@ -142,7 +144,7 @@ namespace XPComponent.DDSDK1Manager
 
 				case (int)enumStatus.enError:	 /* Entering "ERROR mode" */
 					if (_AsyncStatus!= null)					
-							_AsyncStatus.Status = enumSDKAsyncStatus.enASY_Error;
+							_AsyncStatus.Status = enumSDKAsyncStatus.SDKASYNC_ERROR;
 					break;
 
 				case (int)enumStatus.enInvalid:	// don't care..
@@ -175,7 +177,7 @@ namespace XPComponent.DDSDK1Manager
 			// status leaves the base state unchanged.
 			enumStatus currentStatus = base.GetCurrentState ();
 
-			if (_AsyncStatus != null && _AsyncStatus.Status == enumSDKAsyncStatus.enASY_Finish)
+			if (_AsyncStatus != null && _AsyncStatus.Status == enumSDKAsyncStatus.SDKASYNC_COMPLETE)
 				currentStatus = enumStatus.enFinish;
 			
 			return currentStatus;

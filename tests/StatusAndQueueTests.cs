@@ -7,7 +7,7 @@ using Xunit;
 using XPComponent.DDSDK1Manager;
 using XPComponent.DDSDK1Manager.SDKDDProcessingSubs;
 
-namespace DDSDK1Manager.Tests
+namespace XPComponent.DDSDK1Manager.Tests
 {
     public class StatusAndQueueTests
     {

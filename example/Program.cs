@@ -14,7 +14,7 @@ namespace XPComponent.DDSDK1Manager.Example
     /// </summary>
     class Program
     {
-        private const string Usage = "usage: COMMAND ff|hart PERSISTENCY [FILE]; COMMAND is export, or import with FILE";
+        private const string Usage = "usage: COMMAND ff|hart PERSISTENCY [FILE]; COMMAND is export, import with FILE, download, upload or cancel";
 
         static int Main(string[] args)
         {
@@ -42,6 +42,22 @@ namespace XPComponent.DDSDK1Manager.Example
                     }
                     Print(Send(manager, DtmImportExportManagerBase.Name, "DtmImportMessage", File.ReadAllText(args[3])));
                     Console.WriteLine("Persistency: " + Describe(deviceDriver.Persistency));
+                    break;
+                case "download":
+                case "upload":
+                    SDKAsyncStatus transfer = Send(manager, TriggerUDLManager.Name, args[0] == "download" ? CWBaseDTM.TriggerUDLMessageNames.DTMTRIGGERDOWNLOADMESSAGE : CWBaseDTM.TriggerUDLMessageNames.DTMTRIGGERUPLOADMESSAGE, null);
+                    Print(transfer);
+                    Console.WriteLine("(the device answers)");
+                    deviceDtm.FinishTransfer(true, null);
+                    Print(transfer);
+                    break;
+                case "cancel":
+                    SDKAsyncStatus upload = Send(manager, TriggerUDLManager.Name, CWBaseDTM.TriggerUDLMessageNames.DTMTRIGGERUPLOADMESSAGE, null);
+                    SDKAsyncStatus cancel = Send(manager, TriggerUDLManager.Name, CWBaseDTM.TriggerUDLMessageNames.DTMCANCELTRIGGERUDLMESSAGE, null);
+                    Console.WriteLine("Upload:");
+                    Print(upload);
+                    Console.WriteLine("Cancel:");
+                    Print(cancel);
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

@@ -161,7 +161,7 @@ namespace XPComponent.DDSDK1Manager
             if (parsedData == null || (error != null && error != String.Empty))
             {
                 importReport.SetError(error);
-                return parsedData;
+                return null;
             }
 
             // Reject import data if schema version doesn't match.
@@ -293,10 +293,17 @@ namespace XPComponent.DDSDK1Manager
                 CWGenericBase.Helper.DeviceDriverHelper deviceDriverHelper;
                 deviceDriverHelper = new CWGenericBase.Helper.DeviceDriverHelper(_CWBaseDTM.Tracer, _DeviceDriver, new CWGenericBase.Helper.DeviceDriverDatasetRequestInfo(ZenbeFen.BaseDefinitions.DATASET.DATASET_OFFLINE));
                 // The offline dataset is requested for the duration of CreatePersistency and
-                // released right afterwards.
+                // released right afterwards, also when the driver throws.
                 deviceDriverHelper.RequestDataset(true);
-                object persistencyFromDeviceDriver = ((IDriverManagement)this.DeviceDriver).CreatePersistency(); // create persistency in the correct format
-                deviceDriverHelper.RequestDataset(false);
+                object persistencyFromDeviceDriver;
+                try
+                {
+                    persistencyFromDeviceDriver = ((IDriverManagement)this.DeviceDriver).CreatePersistency(); // create persistency in the correct format
+                }
+                finally
+                {
+                    deviceDriverHelper.RequestDataset(false);
+                }
 
                 // convert persistency from device driver to export data
                 ImportExportData exportData = ConvertPersistence(persistencyFromDeviceDriver);

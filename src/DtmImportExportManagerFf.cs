@@ -78,12 +78,11 @@ namespace XPComponent.DDSDK1Manager
             // Offline Persistency
             XmlNode offlineNode = base.FindOfflineValuesInDeviceDriverPersistency(doc, OfflineDataTag);
 
-            // Without an OfflineData element a fresh object is returned, not exportData. The read
-            // SourceVersion is therefore dropped, and the export carries no version and no
+            // Without an OfflineData element the export carries the read SourceVersion and no
             // variables.
             if (offlineNode == null)
             {
-                return new ImportExportData();
+                return exportData;
             }
 
             // read all exportable variables    
@@ -201,7 +200,7 @@ namespace XPComponent.DDSDK1Manager
                 // Values of variables processed before a failing one have already been written
                 // into the copy. That is harmless, because the copy is discarded whenever any
                 // error flag is set.
-                bool valueSet = SetValue(variable, docDevicePersistency, offlineNode, importReport, out typeMismatchOccured);
+                bool valueSet = (offlineNode != null) && SetValue(variable, docDevicePersistency, offlineNode, importReport, out typeMismatchOccured);
                 if (typeMismatchOccured)
                 {
                     persistencyFromDdAlreadyModified = true;
@@ -284,7 +283,7 @@ namespace XPComponent.DDSDK1Manager
             }
             // Nodes without a tloName attribute, such as text nodes or containers, are only
             // searched through and never matched.
-            if (!isVariableInDeviceTypePersistence && (node.Attributes[TloNameAttribute] != null)
+            if (!isVariableInDeviceTypePersistence && (node.Attributes != null) && (node.Attributes[TloNameAttribute] != null)
                 && (node.Attributes[TloNameAttribute].Value == variable.Name))
             {
                 isVariableInDeviceTypePersistence = true;

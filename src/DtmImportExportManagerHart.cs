@@ -101,8 +101,12 @@ namespace XPComponent.DDSDK1Manager
             // Add all offline variables...
             foreach (XmlNode variableNode in offlineElement.ChildNodes)
             {
-                // Every child of OfflineDatabase is treated as a variable element. Comments or
-                // text nodes in between have no attributes and throw here.
+                // Every element child of OfflineDatabase is treated as a variable element. Comments
+                // or text nodes in between have no attributes and are passed over.
+                if (variableNode.Attributes == null)
+                {
+                    continue;
+                }
                 Variable variable = new Variable();
                 variable.Name = variableNode.Attributes[AttrNameVariableName].Value;
                 variable.Type = variableNode.Attributes[AttrNameVariableType].Value;
@@ -230,7 +234,7 @@ namespace XPComponent.DDSDK1Manager
                 bool typeMismatchDetected = false;
                 foreach (Variable variable in importExportData.Offline.VariableCollection)
                 {
-                    if (!SetValue(variable, offlineNode, importReport, out typeMismatchDetected)) 
+                    if ((offlineNode == null) || !SetValue(variable, offlineNode, importReport, out typeMismatchDetected)) 
                     {
                         mergeImportPersistency = true;
                         importReport.AddOfflineVariableError(variable.Name, _CWBaseDTM.Dict(MsgVariableIsMissingInDD));
@@ -277,6 +281,7 @@ namespace XPComponent.DDSDK1Manager
         {
             // The input must be a byte array of at least 4 bytes, or this line throws.
             byte[] bytes = persistencyFromDeviceDriver as byte[];
+            int length = bytes.Length;
             // Four 0xFF bytes at the start mark the framed form. Without them the bytes are
             // decoded as they are.
             if (bytes[0] == 255 && bytes[1] == 255 && bytes[2] == 255 && bytes[3] == 255)
@@ -292,9 +297,10 @@ namespace XPComponent.DDSDK1Manager
                 bytes[bytes.Length - 3] = 0;
                 bytes[bytes.Length - 2] = 0;
                 bytes[bytes.Length - 1] = 0;
+                length -= 4;
             }
-            // The four trailing zero bytes decode to NUL characters at the end of the string.
-            string persistenceStr = System.Text.Encoding.UTF8.GetString(bytes);
+            // The four trailing zero bytes are left out, so the string holds the XML alone.
+            string persistenceStr = System.Text.Encoding.UTF8.GetString(bytes, 0, length);
             return persistenceStr;
         }
 
@@ -354,7 +360,7 @@ namespace XPComponent.DDSDK1Manager
             // child with the same Name is updated or checked.
             foreach(XmlNode childNode in node.ChildNodes)
             {
-                if ((childNode.Attributes[AttrNameVariableName] != null) && (childNode.Attributes[AttrNameVariableName].Value == variable.Name))
+                if ((childNode.Attributes != null) && (childNode.Attributes[AttrNameVariableName] != null) && (childNode.Attributes[AttrNameVariableName].Value == variable.Name))
                 {
                     isVariableInDeviceTypePersistence = true;
 

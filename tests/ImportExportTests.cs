@@ -10,7 +10,7 @@ namespace XPComponent.DDSDK1Manager.Tests
     public class ImportExportTests
     {
         private const string FfPersistency =
-            "<?xml version=\"1.0\" encoding=\"utf-8\"?><DeviceTypePersistence version=\"3\"><OfflineData>" +
+            "<?xml version=\"1.0\" encoding=\"utf-8\"?><DeviceTypePersistence version=\"3\"><OfflineData><!-- offline values -->" +
             "<VariableParameter tloName=\"PV\" type=\"float\" value=\"0000C842\"/>" +
             "<Record><RecordElement tloName=\"GAIN\" type=\"double\" value=\"000000000000F03F\"/></Record>" +
             "<Array type=\"float\"><ArrayElement tloName=\"LIMIT\" value=\"0000803F\"/></Array>" +
@@ -18,7 +18,7 @@ namespace XPComponent.DDSDK1Manager.Tests
             "</OfflineData></DeviceTypePersistence>";
 
         private const string HartPersistency =
-            "<Persistency version=\"0\"><OfflineDatabase version=\"2\">" +
+            "<Persistency version=\"0\"><OfflineDatabase version=\"2\"><!-- offline values -->" +
             "<Variable Name=\"TAG\" Type=\"PackedAscii\">PT-101</Variable>" +
             "<Variable Name=\"DAMPING\" Type=\"Float\">0.5</Variable>" +
             "</OfflineDatabase></Persistency>";
@@ -93,7 +93,8 @@ namespace XPComponent.DDSDK1Manager.Tests
             byte[] bytes = (byte[])driver.Persistency;
             Assert.Equal(new byte[] { 255, 255, 255, 255 }, bytes[0..4]);
             Assert.Contains("<Variable Name=\"DAMPING\" Type=\"Float\">2</Variable>", Encoding.UTF8.GetString(bytes, 4, bytes.Length - 4));
-            Assert.Equal("0", Export(manager).SourceVersion);
+            driver.ReadPersistency(Encoding.Latin1.GetBytes("\u00FF\u00FF\u00FF\u00FF" + HartPersistency + "\n"));
+            Assert.Equal("TAG:PackedAscii=PT-101;DAMPING:Float=0.5;", Values(Export(manager)));
         }
 
         [Theory]

@@ -109,12 +109,15 @@ namespace XPComponent.DDSDK1Manager.SDKDDProcessingSubs
         {
             get
             {
-                int result = _asyncJobQueue.Count;
-                if (_asyncJobQueuePrio2 != null)
-                    result += _asyncJobQueuePrio2.Count;
-                if (_activeJob != null)
-                    result++;
-                return result;
+                lock (_asyncJobQueue.SyncRoot)
+                {
+                    int result = _asyncJobQueue.Count;
+                    if (_asyncJobQueuePrio2 != null)
+                        result += _asyncJobQueuePrio2.Count;
+                    if (_activeJob != null)
+                        result++;
+                    return result;
+                }
             }
         }
 
@@ -125,12 +128,15 @@ namespace XPComponent.DDSDK1Manager.SDKDDProcessingSubs
         public ArrayList GetJobListSummary()
         {
             ArrayList result = new ArrayList();
-            if (_activeJob != null) result.Add("active job: " + _activeJob.ToString());
-            foreach (object o in _asyncJobQueue.ToArray())
-                result.Add("queued    : " + o.ToString());
-            if (_asyncJobQueuePrio2 != null)
-                foreach (object o in _asyncJobQueuePrio2.ToArray())
-                    result.Add("queued low: " + o.ToString());
+            lock (_asyncJobQueue.SyncRoot)
+            {
+                if (_activeJob != null) result.Add("active job: " + _activeJob.ToString());
+                foreach (object o in _asyncJobQueue.ToArray())
+                    result.Add("queued    : " + o.ToString());
+                if (_asyncJobQueuePrio2 != null)
+                    foreach (object o in _asyncJobQueuePrio2.ToArray())
+                        result.Add("queued low: " + o.ToString());
+            }
             return result;
         }
 
@@ -141,19 +147,19 @@ namespace XPComponent.DDSDK1Manager.SDKDDProcessingSubs
         /// </summary>
         private void NextJob()
         {
-            _activeJob = Dequeue();
-            if (_activeJob == null)
+            lock (_asyncJobQueue.SyncRoot)
             {
-                lock (_asyncJobQueue.SyncRoot)
+                _activeJob = Dequeue();
+                if (_activeJob == null)
                 {
                     if (_asyncJobQueuePrio2 != null && _asyncJobQueuePrio2.Count > 0)
                         _activeJob = _asyncJobQueuePrio2.Dequeue() as clsAsyncJob;
                 }
-            }
-            if (_activeJob != null)
-            {
-                _MethodChangeCounterAtJobStart = _MethodStatus.NumModifications;
-                _JobManager.QueueJob(_activeJob);
+                if (_activeJob != null)
+                {
+                    _MethodChangeCounterAtJobStart = _MethodStatus.NumModifications;
+                    _JobManager.QueueJob(_activeJob);
+                }
             }
         }
 
@@ -326,10 +332,16 @@ namespace XPComponent.DDSDK1Manager.SDKDDProcessingSubs
                     value == enumSDKAsyncStatus.SDKASYNC_CANCELED)
                 {
                     // Guards against a second final status, which would otherwise start an extra
-                    // job while another is still active.
-                    if(!_finalStateReached)
+                    // job while another is still active. Checked and set under a lock, so only one
+                    // of two threads setting a final status calls the handler.
+                    bool firstFinalState;
+                    lock (this)
                     {
+                        firstFinalState = !_finalStateReached;
                         _finalStateReached = true;
+                    }
+                    if(firstFinalState)
+                    {
                         _finishHandler();
                     }
                 }

@@ -8,8 +8,6 @@ using SDKTYPELIBLib.Extension.ImportExport.ImportExportDataProcessing;
 using SDKTYPELIBLib.Extension.ImportExport.ImportReportProcessing;
 using DeviceDriverAccess;
 
-using CwGenericBase = CWGenericBase;
-
 namespace XPComponent.DDSDK1Manager
 {
     /// <summary>
@@ -44,7 +42,7 @@ namespace XPComponent.DDSDK1Manager
 
         #endregion
 
-        public DtmImportExportManagerFf(CwGenericBase.CWBaseDTM cWBaseDTM) : base(cWBaseDTM)
+        public DtmImportExportManagerFf(CWGenericBase.CWBaseDTM cWBaseDTM) : base(cWBaseDTM)
         {
         }
 

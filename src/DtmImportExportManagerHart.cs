@@ -8,8 +8,6 @@ using SDKTYPELIBLib.Extension.ImportExport.ImportExportDataProcessing;
 using SDKTYPELIBLib.Extension.ImportExport.ImportReportProcessing;
 using DeviceDriverAccess;
 
-using CwGenericBase = CWGenericBase;
-
 namespace XPComponent.DDSDK1Manager
 {
     /// <summary>
@@ -49,7 +47,7 @@ namespace XPComponent.DDSDK1Manager
         /// </summary>
         private ArrayList SupportedSourceVersionsOffline = new ArrayList();
 
-        public DtmImportExportManagerHart(CwGenericBase.CWBaseDTM cWBaseDTM) : base(cWBaseDTM)
+        public DtmImportExportManagerHart(CWGenericBase.CWBaseDTM cWBaseDTM) : base(cWBaseDTM)
         {
             // Only offline versions "2" and "3" are accepted on import. This order also sets the
             // order in the error message.

@@ -122,15 +122,14 @@ namespace XPComponent.DDSDK1Manager
 
 		protected override void OnStatusChange(enumStatus newStatus)
 		{
-			// The switch compares integer casts of the enum members; any state not listed falls
-			// through and only reaches the base call.
-			switch ((int)newStatus)
+			// Any state not listed only reaches the base call.
+			switch (newStatus)
 			{
-				case (int)enumStatus.enNew:
+				case enumStatus.enNew:
 					// don't care..
 					break;
 
-				case (int)enumStatus.enBusy:	/* Entering "BUSY mode" */
+				case enumStatus.enBusy:	/* Entering "BUSY mode" */
 					if (_AsyncStatus!= null)					
 							_AsyncStatus.Status = enumSDKAsyncStatus.enASY_Busy;
 					break;
@@ -138,27 +137,27 @@ namespace XPComponent.DDSDK1Manager
 				// Finish is not copied to the async status here; the context counts as finished
 				// only once the async status object itself is set to SDKASYNC_COMPLETE, as
 				// GetCurrentState checks.
-				case (int)enumStatus.enFinish:
+				case enumStatus.enFinish:
 					//keep waiting before we update the status 
 					break;
 
-				case (int)enumStatus.enError:	 /* Entering "ERROR mode" */
+				case enumStatus.enError:	 /* Entering "ERROR mode" */
 					if (_AsyncStatus!= null)					
 							_AsyncStatus.Status = enumSDKAsyncStatus.SDKASYNC_ERROR;
 					break;
 
-				case (int)enumStatus.enInvalid:	// don't care..
+				case enumStatus.enInvalid:	// don't care..
 					break;
 
-				case (int)enumStatus.enTimeOut:	// don't care..
+				case enumStatus.enTimeOut:	// don't care..
 					break;
 
-				case (int)enumStatus.enBlockedByErrorWatchDog:
+				case enumStatus.enBlockedByErrorWatchDog:
 					if (_AsyncStatus!= null)					
 							_AsyncStatus.Status = enumSDKAsyncStatus.enASY_QueueBlocked;
 					break;
 
-				case (int)enumStatus.enAborted:
+				case enumStatus.enAborted:
 					break;
 			}
 

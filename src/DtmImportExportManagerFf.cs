@@ -132,11 +132,11 @@ namespace XPComponent.DDSDK1Manager
         private object MergePersistency(string persistencyFromDeviceDriver, string dataFromModule, out ImportReport importReport)
         {
             string importMergePersistency = null;
-            bool mergeImportPersistency = false;
+            bool anyVariableMissing = false;
             // This flag is overwritten by every SetValue call, so it only describes the current
-            // variable. persistencyFromDdAlreadyModified keeps the result across the whole loop.
+            // variable. anyTypeMismatch keeps the result across the whole loop.
             bool typeMismatchOccured = false;
-            bool persistencyFromDdAlreadyModified = false;
+            bool anyTypeMismatch = false;
             bool generalImportErrorOccured = false;
 
             // Check import data. Any errors, missing values, ... are
@@ -201,23 +201,23 @@ namespace XPComponent.DDSDK1Manager
                 bool valueSet = (offlineNode != null) && SetValue(variable, docDevicePersistency, offlineNode, importReport, out typeMismatchOccured);
                 if (typeMismatchOccured)
                 {
-                    persistencyFromDdAlreadyModified = true;
+                    anyTypeMismatch = true;
                 }
                 if (!valueSet)
                 {
                     // An unknown variable name makes the result null unless
                     // IgnoreNotExistingVariables is set. It is reported either way.
-                    mergeImportPersistency = true;
+                    anyVariableMissing = true;
                     importReport.AddOfflineVariableError(variable.Name, _CWBaseDTM.Dict(MsgVariableIsMissingInDD));
                 }
             }
 
             // Check whether the local copy of the DD persistence can be 
             // stored as import data.
-            if (!persistencyFromDdAlreadyModified)
+            if (!anyTypeMismatch)
             {
-                // is already modified
-                if (allowMissingVariables || !mergeImportPersistency)
+                // are all variables found, or may missing ones be ignored
+                if (allowMissingVariables || !anyVariableMissing)
                 {
                     // are all general import errors handled
                     if (!generalImportErrorOccured)

@@ -226,32 +226,31 @@ namespace XPComponent.DDSDK1Manager
                 XmlNode offlineNode = docDevicePersistency.SelectSingleNode(OfflineDatabasePath);
 
                 // Change values in the local copy of the offline DD persistency.
-                bool valuesSet = false;
+                bool anyTypeMismatch = false;
                 // Missing variables make the result null unless IgnoreNotExistingVariables is set.
-                bool mergeImportPersistency = false;
+                bool anyVariableMissing = false;
                 bool typeMismatchDetected = false;
                 foreach (Variable variable in importExportData.Offline.VariableCollection)
                 {
                     if ((offlineNode == null) || !SetValue(variable, offlineNode, importReport, out typeMismatchDetected)) 
                     {
-                        mergeImportPersistency = true;
+                        anyVariableMissing = true;
                         importReport.AddOfflineVariableError(variable.Name, _CWBaseDTM.Dict(MsgVariableIsMissingInDD));
                     }
-                    // Despite its name, valuesSet records that any variable had a type mismatch.
                     // Any mismatch discards the whole merge.
                     if (typeMismatchDetected)
                     {
-                        valuesSet = true;
+                        anyTypeMismatch = true;
                     }
                 }
 
                 // Check whether the local copy of the DD persistence can be 
                 // stored as import data.
-                if (!valuesSet)
+                if (!anyTypeMismatch)
                 {
                     // On success the result is the whole driver persistency, including values that
                     // were not imported.
-                    if ((allowMissingVariables || !mergeImportPersistency))
+                    if (allowMissingVariables || !anyVariableMissing)
                     {
                         StringWriter sw = new StringWriter();
                         XmlTextWriter xw = new XmlTextWriter(sw);

@@ -170,42 +170,42 @@ namespace XPComponent.DDSDK1Manager.SDKDDProcessingSubs
         /// </summary>
         private clsAsyncJob Dequeue()
         {
-            clsAsyncJob eject = null;
+            clsAsyncJob job = null;
             lock (_asyncJobQueue.SyncRoot)
             {
                 if (_asyncJobQueue.Count > 0)
                 {
-                    eject = _asyncJobQueue.Dequeue() as clsAsyncJob;
+                    job = _asyncJobQueue.Dequeue() as clsAsyncJob;
 
                     if (_asyncJobQueue.Count > 0)
                     {
-                        SDKJobProcessExitMenuObject eject1 = eject as SDKJobProcessExitMenuObject;
-                        SDKJobProcessEnterMenuObject enter1 = _asyncJobQueue.Peek() as SDKJobProcessEnterMenuObject;
-                        if (eject1 != null && enter1 != null &&
-                            eject1.MenuObjectID.ID == enter1.MenuObjectID.ID &&
-                            eject1.ParamObjectID.ID == enter1.ParamObjectID.ID &&
-                            eject1.ParamObjectID.AccessMode == enter1.ParamObjectID.AccessMode)
+                        SDKJobProcessExitMenuObject exitJob = job as SDKJobProcessExitMenuObject;
+                        SDKJobProcessEnterMenuObject enterJob = _asyncJobQueue.Peek() as SDKJobProcessEnterMenuObject;
+                        if (exitJob != null && enterJob != null &&
+                            exitJob.MenuObjectID.ID == enterJob.MenuObjectID.ID &&
+                            exitJob.ParamObjectID.ID == enterJob.ParamObjectID.ID &&
+                            exitJob.ParamObjectID.AccessMode == enterJob.ParamObjectID.AccessMode)
                         {
-                            _Tracer.Trace(TRACE_MODULE.USER_MODULE_01, TRACE_LEVEL.CONTENT, "discard exit-enter sequence of same object: " + eject1.ToString());
+                            _Tracer.Trace(TRACE_MODULE.USER_MODULE_01, TRACE_LEVEL.CONTENT, "discard exit-enter sequence of same object: " + exitJob.ToString());
                             // Both skipped jobs' wrappers were created by Signal, so the casts
                             // assume every queued job's AsyncStatus is an AsyncStatusWrapper.
-                            AsyncStatusWrapper wrappedAsyncStatus_eject = eject1.AsyncStatus as AsyncStatusWrapper;
+                            AsyncStatusWrapper wrappedExitStatus = exitJob.AsyncStatus as AsyncStatusWrapper;
                             // Only the inner status is completed. Setting the wrapper itself would
                             // fire NextJob for jobs that never ran.
-                            if (wrappedAsyncStatus_eject.WrappedStatus != null)
-                                wrappedAsyncStatus_eject.WrappedStatus.Status = enumSDKAsyncStatus.SDKASYNC_COMPLETE;
-                            AsyncStatusWrapper wrappedAsyncStatus_enter = enter1.AsyncStatus as AsyncStatusWrapper;
-                            if (wrappedAsyncStatus_enter.WrappedStatus != null)
-                                wrappedAsyncStatus_enter.WrappedStatus.Status = enumSDKAsyncStatus.SDKASYNC_COMPLETE;
+                            if (wrappedExitStatus.WrappedStatus != null)
+                                wrappedExitStatus.WrappedStatus.Status = enumSDKAsyncStatus.SDKASYNC_COMPLETE;
+                            AsyncStatusWrapper wrappedEnterStatus = enterJob.AsyncStatus as AsyncStatusWrapper;
+                            if (wrappedEnterStatus.WrappedStatus != null)
+                                wrappedEnterStatus.WrappedStatus.Status = enumSDKAsyncStatus.SDKASYNC_COMPLETE;
                             _asyncJobQueue.Dequeue(); // remove the enter
                             // Recurses so that a following exit-enter pair on the same object is
                             // also dropped. The recursion takes the same re-entrant lock.
-                            eject = Dequeue();  // search the next job
+                            job = Dequeue();  // search the next job
                         }
                     }
                 }
             }
-            return eject;
+            return job;
         }
 
     }

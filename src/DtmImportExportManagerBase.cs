@@ -170,8 +170,7 @@ namespace XPComponent.DDSDK1Manager
                 importReport.SetError(string.Format(_CWBaseDTM.Dict("[Import/Export-Data-version-not-supported-Expected-{0}-was-{1}]"), ExpectedSchemaVersion, (parsedData.Version != null ? parsedData.Version : "NULL")));
                 
                 // no further import
-                parsedData = null;
-                return parsedData;
+                return null;
             }
             return parsedData;
         }

@@ -109,9 +109,7 @@ namespace XPComponent.DDSDK1Manager
 
             // The merged XML string, or null, is handed on unchanged. FF needs no byte framing,
             // unlike HART.
-            object bytesToImport = MergePersistency(importPersistency, dataFromModule, out importReport);
-
-            return bytesToImport;
+            return MergePersistency(importPersistency, dataFromModule, out importReport);
         }
 
         /// <summary>
@@ -182,8 +180,7 @@ namespace XPComponent.DDSDK1Manager
                     {
                         // The readable value is replaced in place by its hex encoding. SetValue
                         // then writes this encoded form into the persistency.
-                        string bytes = ConvertToBytes(variable.Type, variable.Value);
-                        variable.Value = bytes;
+                        variable.Value = ConvertToBytes(variable.Type, variable.Value);
                     }
                     catch (Exception e)
                     {
@@ -363,8 +360,7 @@ namespace XPComponent.DDSDK1Manager
                         variable.Type = node.Attributes[TloTypeAttribute].Value;
                         if (node.Attributes[TloValueAttribute] != null)
                         {
-                            string convertedValue = ConvertFromBytes(variable.Type, node.Attributes[TloValueAttribute].Value);
-                            variable.Value = convertedValue;
+                            variable.Value = ConvertFromBytes(variable.Type, node.Attributes[TloValueAttribute].Value);
                         }
                         else
                         {
@@ -383,8 +379,7 @@ namespace XPComponent.DDSDK1Manager
                         variable.Type = node.ParentNode.Attributes[TloTypeAttribute].Value;
                         if (node.Attributes[TloValueAttribute] != null)
                         {
-                            string convertedValue = ConvertFromBytes(variable.Type, node.Attributes[TloValueAttribute].Value);
-                            variable.Value = convertedValue;
+                            variable.Value = ConvertFromBytes(variable.Type, node.Attributes[TloValueAttribute].Value);
                         }
                         else
                         {
@@ -403,8 +398,7 @@ namespace XPComponent.DDSDK1Manager
                         variable.Type = node.ParentNode.Attributes[TloTypeDDSAttribute].Value;
                         if (node.Attributes[TloValueAttribute] != null)
                         {
-                            string convertedValue = ConvertFromBytes(variable.Type, node.Attributes[TloValueAttribute].Value);
-                            variable.Value = convertedValue;
+                            variable.Value = ConvertFromBytes(variable.Type, node.Attributes[TloValueAttribute].Value);
                         }
                         else
                         {
@@ -448,8 +442,7 @@ namespace XPComponent.DDSDK1Manager
                     float floatValue = BitConverter.ToSingle(bytesFloat, 0);
                     // Invariant culture keeps '.' as the decimal separator, so exported files
                     // match the parse in ConvertToBytes on any locale.
-                    string floatResult = floatValue.ToString(CultureInfo.InvariantCulture.NumberFormat);
-                    result = floatResult;
+                    result = floatValue.ToString(CultureInfo.InvariantCulture.NumberFormat);
                     break;
                 case "double" :
                     byte[] bytesDouble = new byte[rawValue.Length / 2];
@@ -458,8 +451,7 @@ namespace XPComponent.DDSDK1Manager
                         bytesDouble[i] = Convert.ToByte(rawValue.Substring(i * 2, 2), 16);
                     }
                     double doubleValue = BitConverter.ToDouble(bytesDouble, 0);
-                    string doubleResult = doubleValue.ToString(CultureInfo.InvariantCulture.NumberFormat);
-                    result = doubleResult;
+                    result = doubleValue.ToString(CultureInfo.InvariantCulture.NumberFormat);
                     break;
                 // Strings and all unknown types pass through unchanged in both directions.
                 case "euc_string" :

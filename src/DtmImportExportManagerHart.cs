@@ -297,8 +297,7 @@ namespace XPComponent.DDSDK1Manager
                 length -= 4;
             }
             // The four trailing zero bytes are left out, so the string holds the XML alone.
-            string persistenceStr = System.Text.Encoding.UTF8.GetString(bytes, 0, length);
-            return persistenceStr;
+            return System.Text.Encoding.UTF8.GetString(bytes, 0, length);
         }
 
         /// <summary>

@@ -121,8 +121,7 @@ namespace XPComponent.DDSDK1Manager.SDKDDProcessingSubs
         {
             // Reads without the lock. A single byte read cannot tear, but it can see a value just
             // before a concurrent set.
-            bool result = ((_state & bit) == bit);
-            return result;
+            return (_state & bit) == bit;
         }
 
         private void setBoolBit(eDDObjectState bit, bool setValue)
@@ -216,13 +215,11 @@ namespace XPComponent.DDSDK1Manager.SDKDDProcessingSubs
         {
             // The access mode comes from the menu ID only. Elements that differ only in their own
             // access mode share one key.
-            string key = "M:" + MenuId.ID + "__E:" + ElementId.ID + "__S:" + MenuId.AccessMode;
-            return key;
+            return "M:" + MenuId.ID + "__E:" + ElementId.ID + "__S:" + MenuId.AccessMode;
         }
         private string createKey(ISDKDDObjectID MenuId)
         {
-            string key = "M:" + MenuId.ID + "__S:" + MenuId.AccessMode;
-            return key;
+            return "M:" + MenuId.ID + "__S:" + MenuId.AccessMode;
         }
 
         private DDObjectState this[string key]
